@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace ValviRo.Launcher;
+
+public sealed partial class MainWindow : Window
+{
+}

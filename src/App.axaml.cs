@@ -19,6 +19,7 @@ public sealed class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             DiscordRpcManager.Initialize();
+            desktop.Exit += (_, _) => DiscordRpcManager.Shutdown();
             
             var config = LauncherConfig.Load();
             var modpackSync = new ModpackSyncService(config);

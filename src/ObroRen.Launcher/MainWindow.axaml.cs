@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -61,6 +62,42 @@ public sealed partial class MainWindow : Window
         NameScope.SetNameScope(this, names);
         names.Complete();
     }
+
+    private TextBlock AccountMenuName => Find<TextBlock>();
+    private TextBlock AccountMenuRole => Find<TextBlock>();
+    private StackPanel AccountSwitcherList => Find<StackPanel>();
+    private Button AccountButton => Find<Button>();
+    private TextBlock AccountAvatarFallback => Find<TextBlock>();
+    private Image AccountAvatar => Find<Image>();
+    private TextBlock AccountNameText => Find<TextBlock>();
+    private TextBlock AccountRoleText => Find<TextBlock>();
+    private Button HomeTabButton => Find<Button>();
+    private Button NewsTabButton => Find<Button>();
+    private TextBlock ServerText => Find<TextBlock>();
+    private Grid HomeContent => Find<Grid>();
+    private StackPanel ConnectedPanel => Find<StackPanel>();
+    private TextBlock PlayerNameText => Find<TextBlock>();
+    private TextBlock StatusText => Find<TextBlock>();
+    private Button PlayButton => Find<Button>();
+    private Border NewsContent => Find<Border>();
+    private StackPanel NewsList => Find<StackPanel>();
+    private Border LoadingBar => Find<Border>();
+    private TextBlock LoadingStatusText => Find<TextBlock>();
+    private ProgressBar InstallProgress => Find<ProgressBar>();
+    private TextBlock SettingsRamValue => Find<TextBlock>();
+    private Slider SettingsRamSlider => Find<Slider>();
+    private TextBox SettingsInstallPath => Find<TextBox>();
+    private TextBlock SettingsAccountName => Find<TextBlock>();
+    private StackPanel SettingsAccountsList => Find<StackPanel>();
+    private TextBlock SettingsResourcesStatus => Find<TextBlock>();
+    private StackPanel SettingsResourcesList => Find<StackPanel>();
+    private TextBlock SettingsShadersStatus => Find<TextBlock>();
+    private StackPanel SettingsShadersList => Find<StackPanel>();
+    private TextBlock SettingsScreenshotsStatus => Find<TextBlock>();
+    private WrapPanel SettingsScreenshotsList => Find<WrapPanel>();
+    private Grid SettingsOverlay => Find<Grid>();
+
+    private T Find<T>([CallerMemberName] string name = "") where T : Control => this.FindControl<T>(name)!;
 
     private void AddStyles()
     {

@@ -18,19 +18,176 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CmlLib.Core;
-using CmlLib.Core.Auth.Microsoft;
 using CmlLib.Core.ProcessBuilder;
+using Avalonia.LogicalTree;
+using ValviRo.Launcher.Configuration;
 using ValviRo.Launcher.Services;
 
 namespace ValviRo.Launcher;
 
 public sealed partial class MainWindow : Window
 {
+    private readonly LauncherConfig _config;
+    private readonly AzuriomAuthService _azuriom;
+    private readonly ModpackSyncService _modpackSync;
+    private readonly MinecraftServerStatusService _serverStatus;
+    private readonly MinecraftGameService _game;
+    private readonly NewsService _news;
+    private readonly SessionStore _sessionStore;
+    private readonly LauncherUpdateService _updates;
+    private readonly CancellationTokenSource _lifetimeCancellation = new();
+    private readonly DispatcherTimer _statusTimer = new() { Interval = TimeSpan.FromSeconds(30) };
+    private readonly string _settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObroRen", "launcher-settings.json");
+    private readonly List<Bitmap> _screenshotPreviews = [];
+    private AzuriomLoginResult? _session;
+
+    public MainWindow(
+        LauncherConfig config,
+        AzuriomAuthService azuriom,
+        ModpackSyncService modpackSync,
+        MinecraftServerStatusService serverStatus,
+        MinecraftGameService game,
+        NewsService news,
+        SessionStore sessions,
+        LauncherUpdateService updates,
+        AzuriomLoginResult session)
+    {
+        _config = config;
+        _azuriom = azuriom;
+        _modpackSync = modpackSync;
+        _serverStatus = serverStatus;
+        _game = game;
+        _news = news;
+        _sessionStore = sessions;
+        _updates = updates;
+        InitializeComponent();
+        SettingsInstallPath.Text = _modpackSync.InstallDirectory;
+        SettingsRamSlider.PropertyChanged += SettingsRamSliderChanged;
+        _statusTimer.Tick += async (_, _) => await RefreshServerStatusAsync();
+        Opened += async (_, _) =>
+        {
+            await DisplaySessionAsync(session, "Votre installation est prête.");
+            _statusTimer.Start();
+            await RefreshServerStatusAsync();
+            await CheckForLauncherUpdateAsync();
+        };
+        Closed += (_, _) =>
+        {
+            _statusTimer.Stop();
+            _lifetimeCancellation.Cancel();
+            DisposeScreenshotPreviews();
+        };
+    }
+
+    private async Task DisplaySessionAsync(AzuriomLoginResult session, string message)
+    {
+        _session = session;
+        var name = string.IsNullOrWhiteSpace(session.Username) ? "Joueur" : session.Username;
+        AccountNameText.Text = AccountMenuName.Text = PlayerNameText.Text = name;
+        AccountRoleText.Text = AccountMenuRole.Text = session.Role ?? "Membre";
+        AccountAvatarFallback.Text = name[..1].ToUpperInvariant();
+        SettingsAccountName.Text = "Connecté en tant que " + name;
+        SettingsAccountName.IsVisible = true;
+        StatusText.Text = message;
+        ConnectedPanel.IsVisible = true;
+        AccountButton.IsVisible = true;
+        RefreshAccountSwitcher();
+        await LoadAvatarAsync(session);
+    }
+
+    private static bool SameAccount(AzuriomLoginResult? first, AzuriomLoginResult? second) => SessionStore.SameAccount(first, second);
+
+    private async Task SwitchAccountAsync(AzuriomLoginResult account)
+    {
+        try
+        {
+            StatusText.Text = "Vérification de " + account.Username + "…";
+            var session = await _azuriom.VerifyAsync(account.AccessToken ?? "", _lifetimeCancellation.Token) with { AccessToken = account.AccessToken };
+            await _sessionStore.SaveAsync(session, _lifetimeCancellation.Token);
+            await DisplaySessionAsync(session, "Compte changé — prêt à jouer");
+        }
+        catch (Exception exception)
+        {
+            await _sessionStore.RemoveAsync(account, CancellationToken.None);
+            StatusText.Text = "Ce compte doit être reconnecté : " + exception.Message;
+            RefreshAccountSwitcher();
+        }
+    }
+
+    private void AddAccount(object? sender, RoutedEventArgs e)
+    {
+        AccountButton.Flyout?.Hide();
+        ShowAuthenticationPage();
+    }
+
+    private void OpenSettings(object? sender, RoutedEventArgs e)
+    {
+        SettingsRamSlider.Value = Math.Clamp(LoadUserSettings().RamMb, SettingsRamSlider.Minimum, SettingsRamSlider.Maximum);
+        UpdateSettingsRamLabel();
+        RefreshGameContent();
+        SettingsOverlay.IsVisible = true;
+    }
+
+    // Each navigation button's Tag names its section: Settings{Tag}Nav shows Settings{Tag}Panel.
+    private void ShowSettingsSection(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: string section })
+            return;
+        foreach (var nav in SettingsOverlay.GetLogicalDescendants().OfType<Button>().Where(button => button.Tag is string))
+        {
+            var tag = (string)nav.Tag!;
+            nav.Classes.Set("active", tag == section);
+            this.FindControl<Control>($"Settings{tag}Panel")!.IsVisible = tag == section;
+        }
+    }
+
+    private async void Play(object? sender, RoutedEventArgs e)
+    {
+        if (_session is null)
+            return;
+
+        PlayButton.IsEnabled = false;
+        LoadingBar.IsVisible = true;
+        InstallProgress.Value = 0;
+        StatusText.Text = "Préparation de votre installation…";
+        try
+        {
+            DiscordRpcManager.SetLaunchingMinecraft(_game.Version);
+            var progress = new Progress<SyncProgress>(report =>
+            {
+                LoadingStatusText.Text = report.Status;
+                InstallProgress.Value = report.Percentage;
+            });
+            using var process = await _game.LaunchAsync(_session, LoadUserSettings().RamMb, progress, _lifetimeCancellation.Token);
+            LoadingBar.IsVisible = false;
+            StatusText.Text = "Minecraft est lancé — bon jeu !";
+            DiscordRpcManager.SetPlayingMinecraft(_game.Version);
+            await process.WaitForExitAsync(_lifetimeCancellation.Token);
+            StatusText.Text = "Votre installation est prête.";
+        }
+        catch (OperationCanceledException) when (_lifetimeCancellation.IsCancellationRequested)
+        {
+            /* Fermeture normale du launcher. */
+        }
+        catch (Exception exception)
+        {
+            StatusText.Text = FriendlyError("Lancement impossible", exception);
+        }
+        finally
+        {
+            DiscordRpcManager.SetLauncher();
+            LoadingBar.IsVisible = false;
+            PlayButton.IsEnabled = true;
+        }
+    }
+
     private async void RefreshAccountSwitcher()
     {
         AccountSwitcherList.Children.Clear();
+        SettingsAccountsList.Children.Clear();
         var accounts = await _sessionStore.LoadAllAsync(_lifetimeCancellation.Token);
         foreach (var account in accounts)
+        foreach (var list in new Panel[] { AccountSwitcherList, SettingsAccountsList })
         {
             var active = SameAccount(account, _session);
             var fallbackFace = new TextBlock {
@@ -66,7 +223,7 @@ public sealed partial class MainWindow : Window
                 await SwitchAccountAsync(account);
                 (AccountButton.Flyout as Avalonia.Controls.Primitives.PopupFlyoutBase)?.Hide();
             };
-            AccountSwitcherList.Children.Add(item);
+            list.Children.Add(item);
             _ = LoadAccountFaceAsync(account, image, fallbackFace);
         }
     }

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;

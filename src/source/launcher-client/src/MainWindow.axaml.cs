@@ -13,11 +13,6 @@ using ValviRo.Launcher.Configuration;
 using ValviRo.Launcher.Services;
 using CmlLib.Core;
 using CmlLib.Core.Auth;
-using CmlLib.Core.Commons;
-using CmlLib.Core.Installers;
-using CmlLib.Core.Version;
-using DiscordRPC;
-using DiscordRPC.Logging;
 using Avalonia.Animation;
 using System.Threading.Tasks;
 

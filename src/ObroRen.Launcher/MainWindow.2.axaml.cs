@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace ValviRo.Launcher;
-
-public sealed partial class MainWindow : Window
-{
-}

@@ -66,6 +66,8 @@ public sealed partial class MainWindow : Window
         _statusTimer.Tick += async (_, _) => await RefreshServerStatusAsync();
         Opened += async (_, _) =>
         {
+            if (_session is not null)
+                return; // shown again after a login, which has already displayed its account
             await DisplaySessionAsync(session, "Votre installation est prête.");
             _statusTimer.Start();
             await RefreshServerStatusAsync();

@@ -17,8 +17,6 @@ public sealed partial class StubServer
             .FirstOrDefault(directory => !string.IsNullOrEmpty(directory)) ?? "/tmp",
         "discord-ipc-0");
 
-    public List<string> Presences { get; } = [];
-
     private void StartDiscord()
     {
         File.Delete(_discordSocketPath);
@@ -80,7 +78,6 @@ public sealed partial class StubServer
                 case Frame when command == "SET_ACTIVITY":
                     var activity = message!["args"]?["activity"];
                     var presence = activity is null ? "(aucune)" : $"{activity["details"]} | {activity["state"]}";
-                    lock (Presences) Presences.Add(presence);
                     Console.WriteLine($"discord: presence {presence}");
                     await SendAsync(stream, Frame, new JsonObject
                     {

@@ -16,7 +16,7 @@ public sealed class LauncherUpdateService
         _manifestUri = new Uri(config.Services.UpdateManifestUrl);
     }
 
-    public static Version CurrentVersion { get; } = typeof(LauncherUpdateService).Assembly.GetName().Version!;
+    private static readonly Version CurrentVersion = typeof(LauncherUpdateService).Assembly.GetName().Version!;
 
     public async Task<LauncherUpdate?> CheckAsync(CancellationToken cancellationToken)
     {

@@ -1,5 +1,5 @@
 // Stand-in for the Discord client's IPC socket (discord-ipc-0 in XDG_RUNTIME_DIR, else TMPDIR, TMP,
-// TEMP, /tmp): it answers the handshake as a ready client, answers each command, and prints each
+// TEMP, else /temp, the folder the DiscordRichPresence client falls back to; created when missing): it answers the handshake as a ready client, answers each command, and prints each
 // presence it receives.
 using System.Buffers.Binary;
 using System.Net.Sockets;
@@ -14,11 +14,12 @@ public sealed partial class StubServer
     private Socket? _discord;
     private readonly string _discordSocketPath = Path.Combine(
         new[] { "XDG_RUNTIME_DIR", "TMPDIR", "TMP", "TEMP" }.Select(Environment.GetEnvironmentVariable)
-            .FirstOrDefault(directory => !string.IsNullOrEmpty(directory)) ?? "/tmp",
+            .FirstOrDefault(directory => !string.IsNullOrEmpty(directory)) ?? "/temp",
         "discord-ipc-0");
 
     private void StartDiscord()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(_discordSocketPath)!);
         File.Delete(_discordSocketPath);
         _discord = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         _discord.Bind(new UnixDomainSocketEndPoint(_discordSocketPath));

@@ -24,29 +24,17 @@ public sealed partial class StubServer
         _discord = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         _discord.Bind(new UnixDomainSocketEndPoint(_discordSocketPath));
         _discord.Listen();
-        _ = AcceptDiscordAsync(_discord);
+        _ = AcceptAsync(_discord, async stream =>
+        {
+            try { await AnswerDiscordAsync(stream); }
+            catch (Exception) { /* the launcher went away */ }
+        });
     }
 
     private void StopDiscord()
     {
         _discord?.Dispose();
         File.Delete(_discordSocketPath);
-    }
-
-    private async Task AcceptDiscordAsync(Socket listener)
-    {
-        while (!_stop.IsCancellationRequested)
-        {
-            Socket client;
-            try { client = await listener.AcceptAsync(_stop.Token); }
-            catch (Exception) { return; }
-            _ = Task.Run(async () =>
-            {
-                using var stream = new NetworkStream(client, ownsSocket: true);
-                try { await AnswerDiscordAsync(stream); }
-                catch (Exception) { /* the launcher went away */ }
-            });
-        }
     }
 
     private async Task AnswerDiscordAsync(NetworkStream stream)

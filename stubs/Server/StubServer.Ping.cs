@@ -15,29 +15,15 @@ public sealed partial class StubServer
     {
         _ping = new TcpListener(IPAddress.Loopback, pingPort);
         _ping.Start();
-        _ = AcceptPingAsync(_ping);
+        _ = AcceptAsync(_ping.Server, async stream =>
+        {
+            try { await AnswerPingAsync(stream); }
+            catch (EndOfStreamException) { /* no ping after the status */ }
+            catch (Exception exception) { Console.WriteLine($"status ping: {exception.Message}"); }
+        });
     }
 
     private void StopPing() => _ping?.Stop();
-
-    private async Task AcceptPingAsync(TcpListener listener)
-    {
-        while (!_stop.IsCancellationRequested)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(_stop.Token); }
-            catch (Exception) { return; }
-            _ = Task.Run(async () =>
-            {
-                using (client)
-                {
-                    try { await AnswerPingAsync(client.GetStream()); }
-                    catch (EndOfStreamException) { /* no ping after the status */ }
-                    catch (Exception exception) { Console.WriteLine($"status ping: {exception.Message}"); }
-                }
-            });
-        }
-    }
 
     private async Task AnswerPingAsync(NetworkStream stream)
     {

@@ -5,6 +5,7 @@
 // published launcher are read from the data folder; tokens are issued at login and checked.
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -46,6 +47,22 @@ public sealed partial class StubServer(string dataDirectory, int httpPort, int p
             try { context = await _http.GetContextAsync(); }
             catch (Exception) when (!_http.IsListening) { return; }
             _ = Task.Run(() => HandleAsync(context));
+        }
+    }
+
+    // Serves the status ping and the Discord socket: each connection is answered on its own task.
+    private async Task AcceptAsync(Socket listener, Func<NetworkStream, Task> answer)
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            Socket client;
+            try { client = await listener.AcceptAsync(_stop.Token); }
+            catch (Exception) { return; }
+            _ = Task.Run(async () =>
+            {
+                using var stream = new NetworkStream(client, ownsSocket: true);
+                await answer(stream);
+            });
         }
     }
 

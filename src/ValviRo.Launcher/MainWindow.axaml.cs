@@ -108,12 +108,13 @@ public sealed partial class MainWindow : Window
             await _sessionStore.SaveAsync(session, _lifetimeCancellation.Token);
             await DisplaySessionAsync(session, "Compte changé — prêt à jouer");
         }
-        catch (Exception exception)
+        catch (InvalidOperationException exception)
         {
             await _sessionStore.RemoveAsync(account, CancellationToken.None);
             StatusText.Text = "Ce compte doit être reconnecté : " + exception.Message;
             RefreshAccountSwitcher();
         }
+        catch (Exception exception) { StatusText.Text = "Vérification impossible : " + exception.Message; }
     }
 
     private void AddAccount(object? sender, RoutedEventArgs e)

@@ -20,6 +20,12 @@ public sealed class MainWindowTests
         await sessions.SaveAsync(await Stand.SignIn(config, "Alex", "diamant", "246810"), CancellationToken.None);
         var steve = await Stand.SignIn(config, "Steve", "minecraft");
         await sessions.SaveAsync(steve, CancellationToken.None);
+        var offline = Stand.MainWindow(config with { Services = config.Services with { AzuriomUrl = "http://127.0.0.1:1/" } }, steve);
+        offline.Show();
+        await Stand.Until(() => offline.Named<StackPanel>("AccountSwitcherList").Children.OfType<Button>().Any(item => item.IsEnabled));
+        offline.Named<StackPanel>("AccountSwitcherList").Children.OfType<Button>().Single(item => item.IsEnabled).Press();
+        await Stand.Until(() => offline.Named<TextBlock>("StatusText").Text!.StartsWith("Vérification impossible : "));
+        Assert.Equal(2, (await sessions.LoadAllAsync(CancellationToken.None)).Count);
         var window = Stand.MainWindow(config, steve);
         window.Show();
         var name = window.Named<TextBlock>("AccountNameText");

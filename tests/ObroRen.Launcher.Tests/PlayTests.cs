@@ -67,7 +67,7 @@ public sealed class PlayTests
     }
 
     [Fact]
-    public async Task A_file_whose_checksum_differs_or_that_leaves_the_install_folder_is_refused()
+    public async Task A_file_whose_checksum_differs_or_that_leaves_the_install_folder_is_refused_and_a_root_path_is_fetched_from_the_host()
     {
         var config = Stand.Config();
         var content = Encoding.UTF8.GetBytes("mod");
@@ -82,6 +82,7 @@ public sealed class PlayTests
                 var body = context.Request.Url!.AbsolutePath switch
                 {
                     "/checksum.json" => Encoding.UTF8.GetBytes($$"""{"version":"1","files":[{"path":"mods/a.jar","url":"a.jar","sha256":"{{otherHash}}","size":3}]}"""),
+                    "/modpack/rooted.json" => Encoding.UTF8.GetBytes($$"""{"version":"1","files":[{"path":"mods/a.jar","url":"/a.jar","sha256":"{{Convert.ToHexString(SHA256.HashData(content))}}","size":3}]}"""),
                     "/unsafe.json" => Encoding.UTF8.GetBytes($$"""{"version":"1","files":[{"path":"../escape.jar","url":"a.jar","sha256":"{{otherHash}}","size":3}]}"""),
                     _ => content
                 };
@@ -99,5 +100,9 @@ public sealed class PlayTests
         refused = await Assert.ThrowsAsync<InvalidDataException>(() => unsafePath.SyncAsync(null, CancellationToken.None));
         Assert.Equal("Chemin interdit dans le manifeste : ../escape.jar", refused.Message);
         Assert.False(File.Exists(Path.Combine(config.Game.InstallDirectory, "..", "escape.jar")));
+
+        var rooted = new ModpackSyncService(config with { Services = config.Services with { ManifestUrl = "http://127.0.0.1:18766/modpack/rooted.json" } });
+        await rooted.SyncAsync(null, CancellationToken.None);
+        Assert.Equal("mod", File.ReadAllText(Path.Combine(config.Game.InstallDirectory, "mods", "a.jar")));
     }
 }

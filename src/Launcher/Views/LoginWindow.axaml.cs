@@ -119,12 +119,13 @@ public sealed partial class LoginWindow : Window
             await _sessionStore.SaveAsync(session, _lifetime.Token);
             Complete(session);
         }
-        catch (Exception exception)
+        catch (InvalidOperationException exception)
         {
             await _sessionStore.RemoveAsync(saved, CancellationToken.None);
             LoginHint.Text = "Ce compte doit être reconnecté : " + exception.Message;
             await RefreshAccountsAsync();
         }
+        catch (Exception exception) { LoginHint.Text = "Vérification impossible : " + exception.Message; }
         finally { button.IsEnabled = true; }
     }
 

@@ -228,7 +228,7 @@ public sealed class ModpackSyncService
 
     private Uri ResolveDownloadUri(string url)
     {
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var absolute))
+        if (url.StartsWith('/') || !Uri.TryCreate(url, UriKind.Absolute, out var absolute))
             return new Uri(_manifestUri!, url);
 
         if (!absolute.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)

@@ -35,16 +35,16 @@ public sealed partial class MainWindow : Window
     {
         AccountAvatar.IsVisible = false;
         AccountAvatarFallback.IsVisible = true;
-        Uri? getAvatarUrl = null;
+        Uri? avatarUrl = null;
         if (Uri.TryCreate(user.Avatar, UriKind.Absolute, out var absoluteAvatar) &&
             (absoluteAvatar.Scheme == Uri.UriSchemeHttps || absoluteAvatar.Scheme == Uri.UriSchemeHttp))
-            getAvatarUrl = absoluteAvatar;
+            avatarUrl = absoluteAvatar;
         else if (!string.IsNullOrWhiteSpace(user.Username))
-            getAvatarUrl = new Uri(new Uri(_config.Services.AzuriomUrl.TrimEnd('/') + "/"), $"api/skin-api/avatars/face/{Uri.EscapeDataString(user.Username)}.png");
-        if (getAvatarUrl is null) return;
+            avatarUrl = new Uri(new Uri(_config.Services.AzuriomUrl.TrimEnd('/') + "/"), $"api/skin-api/avatars/face/{Uri.EscapeDataString(user.Username)}.png");
+        if (avatarUrl is null) return;
         try
         {
-            await using var stream = await AvatarHttp.GetStreamAsync(getAvatarUrl);
+            await using var stream = await AvatarHttp.GetStreamAsync(avatarUrl);
             AccountAvatar.Source = new Bitmap(stream);
             AccountAvatar.IsVisible = true;
             AccountAvatarFallback.IsVisible = false;

@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
             };
             if (!active) item.Click += async (_, _) => {
                 await SwitchAccountAsync(account);
-                (AccountButton.Flyout as Avalonia.Controls.Primitives.PopupFlyoutBase)?.Hide();
+                AccountButton.Flyout?.Hide();
             };
             list.Children.Add(item);
             _ = LoadAccountFaceAsync(account, image, fallbackFace);
@@ -257,8 +257,8 @@ public sealed partial class MainWindow : Window
         Hide();
         var login = new LoginWindow(_config, _azuriom, _sessionStore, async (session) => {
             await DisplaySessionAsync(session, "Compte validé — prêt à jouer");
-            if (Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime lf)
-                lf.MainWindow = this;
+            if (Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
+                desktop.MainWindow = this;
             _statusTimer.Start(); Show();
         }, null);
         if (Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime lifetime)

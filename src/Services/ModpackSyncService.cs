@@ -62,8 +62,8 @@ public sealed class ModpackSyncService
         }
 
         progress?.Report(new SyncProgress("Lecture du manifeste…", 0, 0, 0));
-        var remoteManifest = await _http.GetFromJsonAsync<ModpackManifest>(_manifestUri, cancellationToken);
-        var manifest = remoteManifest ?? throw new InvalidOperationException("Le manifeste distant est vide ou invalide.");
+        var manifest = await _http.GetFromJsonAsync<ModpackManifest>(_manifestUri, cancellationToken)
+            ?? throw new InvalidOperationException("Le manifeste distant est vide ou invalide.");
         ValidateManifest(manifest);
 
         Directory.CreateDirectory(InstallDirectory);
